@@ -66,8 +66,7 @@ namespace HarePoint.SharePoint2013Interop
 			// Normalizing happens after the definition and subscription are resolved, so a bad
 			// name or subscription error is reported before payload errors.
 			payload = NormalizePayload(def, payload);
-			var id = _mgr.GetWorkflowInstanceService().StartWorkflow(sub, payload);
-			return id;
+			return _mgr.GetWorkflowInstanceService().StartWorkflow(sub, payload);
 		}
 
 		public Guid StartWorkflowOnListItem(string workflowName, string listItemUrl)
@@ -102,8 +101,7 @@ namespace HarePoint.SharePoint2013Interop
 			var wis = _mgr.GetWorkflowInstanceService();
 
 			payload = NormalizePayload(def, payload);
-			var id = wis.StartWorkflowOnListItem(sub, item.ID, payload);
-			return id;
+			return wis.StartWorkflowOnListItem(sub, item.ID, payload);
 		}
 
 		
